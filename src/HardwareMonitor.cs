@@ -263,12 +263,12 @@ namespace ManagedLibreHardwareMonitor
             }
         }
 
-        public void VisitSensor(ISensor Sensor)
+        public void VisitSensor(ISensor sensor)
         {
             // Sensors don't need individual visits in this implementation
         }
 
-        public void VisitParameter(IParameter Parameter)
+        public void VisitParameter(IParameter parameter)
         {
             // Parameters don't need individual visits in this implementation
         }
