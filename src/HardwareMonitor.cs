@@ -187,8 +187,7 @@ namespace ManagedLibreHardwareMonitor
                 var errorMessage = JsonConvert.ToString(ex.Message); // Properly escape the exception message
                 // Built by hand rather than through SerializeObject so that this fallback still
                 // returns JSON if serialization itself is what threw.
-                var jsonResult = $"{{\"error\":\"Exception during report generation\",\"details\":{errorMessage}}}";
-                return jsonResult;
+                return $"{{\"error\":\"Exception during report generation\",\"details\":{errorMessage}}}";
             }
         }
 
